@@ -1,8 +1,5 @@
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Commands;
-using PELTELOR.ElreVia.Core.Language;
-using PELTELOR.ElreVia.Core.Objects;
-using PELTELOR.ElreVia.Core.PlugInData;
 using System;
 using System.Collections;
 using System.Collections.Generic;
