@@ -67,9 +67,17 @@ namespace PELTELOR.ElreVia.SafetyVersion.Tests
 
 		private static string Found(bool bRetVal, object result)
 		{
+			return bRetVal + " " + Describe(result);
+		}
+
+		/// <summary>
+		/// The type's name, for type information with its plug-in version; for an instance its type's name.
+		/// </summary>
+		private static string Describe(object result)
+		{
 			TypeInformation ti = result as TypeInformation;
 			Type type = result as Type ?? (ti != null ? ti.Type : result == null ? null : result.GetType());
-			return bRetVal + " " + (type == null ? "null" : type.Name) + (ti != null ? "@" + ti.OwningComponent.PlugInName.Version : string.Empty);
+			return (type == null ? "null" : type.Name) + (ti != null ? "@" + ti.OwningComponent.PlugInName.Version : string.Empty);
 		}
 
 		/// <summary>
@@ -111,7 +119,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.Tests
 				IEnumerable<TypeInformation> systemTypes;
 				bool bTypes = hook.HookGetTypes(typeof(ICloneable), s_ctxDependency, out guids);
 				bool bSystemTypes = hook.HookGetSystemTypes(s_ctxDependency, out systemTypes);
-				return new[] { bTypes + " " + string.Join(";", guids), bSystemTypes + " " + string.Join(";", systemTypes.Select(ti => Found(true, ti).Substring(5))) };
+				return new[] { bTypes + " " + string.Join(";", guids), bSystemTypes + " " + string.Join(";", systemTypes.Select(Describe)) };
 			});
 
 			Assert.Equal(new[] { "True " + new Guid(DType), "True DService1@1.0.0.0;OtherSystemType@3.0.0.0" }, result);
