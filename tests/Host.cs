@@ -69,6 +69,14 @@ namespace PELTELOR.ElreVia.SafetyVersion.Tests
 			Start();
 			Install(PlatformPlugIn, "3.0.0.0", true, "Platform Core", "Core");
 			Install(SafetyPlugIn, "1.0.0.0", true, "Safety Editor", "_SafetySIL3");
+			WriteValidManifests();
+		}
+
+		/// <summary>
+		/// The valid installation's manifests, without mappings.
+		/// </summary>
+		internal static void WriteValidManifests()
+		{
 			WriteManifests(new[] { new[] { PlatformPlugIn, "Platform Core", "3.0.0.0", "mandatory", "Core" } },
 			               new[] { new[] { SafetyPlugIn, "Safety Editor", "1.0.0.0", "mandatory", "_SafetySIL3" } }, None, None, None);
 		}

@@ -75,8 +75,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.Tests
 			{
 				Host.Install("{abcdefab-0000-4000-8000-000000000001}", "1.0.0.0", true, "Safety Tool", "Tool", "_SafetySIL3");
 			}
-			Host.WriteManifests(new[] { new[] { Host.PlatformPlugIn, "Platform Core", "3.0.0.0", "mandatory", "Core" } },
-			                    new[] { new[] { Host.SafetyPlugIn, "Safety Editor", "1.0.0.0", "mandatory", "_SafetySIL3" } }, Host.None, Host.None, Host.None);
+			Host.WriteValidManifests();
 			switch (stCase)
 			{
 				case "schema":
