@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Threading;
 using PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies;
 using PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck;
 using Xunit;
@@ -43,6 +45,26 @@ namespace PELTELOR.ElreVia.SafetyVersion.Tests
 			Assert.Equal("Safety V2.1.0", result[2]);
 			Assert.StartsWith("ArgumentOutOfRangeException", result[3]);
 			Assert.StartsWith("ArgumentOutOfRangeException", result[4]);
+		}
+
+		[Fact]
+		public void VersionAskedDuringTheChecksWaitsForThem()
+		{
+			string[] result = Isolated.Run(stCase =>
+			{
+				Host.StartValid();
+				FieldInfo instance = typeof(SafetyVersionChecker).GetField("s_myInstance", BindingFlags.NonPublic | BindingFlags.Static);
+				Thread loading = new Thread(() => new SafetyDependencyRelocator());
+				loading.Start();
+				while (instance.GetValue(null) == null)
+				{
+				}
+				string stVersion = Host.Catch(() => SafetyVersionID.GetFullVersionString(null, null));
+				loading.Join();
+				return new[] { stVersion };
+			});
+
+			Assert.Equal("Safety V2.1.0 (Platform 4)", result[0]);
 		}
 
 		[Theory]

@@ -63,10 +63,9 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
         private static SafetyDependencyRelocator s_myInstance = null;
 
 		/// <summary>
-		/// Per-instance lock, so two instances built at once on different threads do not exclude
-		/// each other.
+		/// One lock for all instances, over the construction and the hooks' shared caches.
 		/// </summary>
-		private Object _oLock = new Object ();
+		private static readonly Object s_oLock = new Object ();
 
 		#region constructor
         /// <summary>
@@ -74,7 +73,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
         /// </summary>
         public SafetyDependencyRelocator()
 		{
-			lock (_oLock) {
+			lock (s_oLock) {
 				if (s_myInstance == null) {
 					s_myInstance = this;
 					var svc = SafetyVersionChecker.Instance;
@@ -239,33 +238,35 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 				DoNothingButRespectCodingRules ();
 			} else {
 				bRetVal = true;
-				if (!s_bIsLoadedList) {
-					// The full list is read once; every mapped entry is swapped for the
-					// destination plugin's pinned version and all others are kept as they are.
-					TypeInformation[] tab = s_componentMgrWrapped.GetSystemTypes ();
-					s_listSystemTypes = new List<TypeInformation> ();
+				lock (s_oLock) {
+					if (!s_bIsLoadedList) {
+						// The full list is read once; every mapped entry is swapped for the
+						// destination plugin's pinned version and all others are kept as they are.
+						TypeInformation[] tab = s_componentMgrWrapped.GetSystemTypes ();
+						s_listSystemTypes = new List<TypeInformation> ();
 					
-					foreach (TypeInformation ti in tab) {
-						Guid typeGuid = ti.TypeGuid;
-						if (s_dictMappedTypeGuids.ContainsKey (typeGuid)) {
-							Guid gPlugin = s_dictMappedTypeGuids [typeGuid];
-							// A mapped type guid needs a destination entry; if the assert is
-							// skipped, the lookup below throws KeyNotFoundException.
-							Trace.Assert (s_dictMappedDestinationPlugins.ContainsKey (gPlugin), "Plugin with Guid '" + gPlugin.ToString() + "' not listed as destination plugin for type with Guid '" + typeGuid.ToString() + "'.");
-							string stVersion = s_dictMappedDestinationPlugins [gPlugin][0];
-							TypeInformation tiNew = s_componentMgrWrapped.PlugInCacheGetTypeInformation (typeGuid, new ExactVersionConstraint(new Version (stVersion)));
-							s_listSystemTypes.Add (tiNew);
-						} else {
-							s_listSystemTypes.Add (ti);
+						foreach (TypeInformation ti in tab) {
+							Guid typeGuid = ti.TypeGuid;
+							if (s_dictMappedTypeGuids.ContainsKey (typeGuid)) {
+								Guid gPlugin = s_dictMappedTypeGuids [typeGuid];
+								// A mapped type guid needs a destination entry; if the assert is
+								// skipped, the lookup below throws KeyNotFoundException.
+								Trace.Assert (s_dictMappedDestinationPlugins.ContainsKey (gPlugin), "Plugin with Guid '" + gPlugin.ToString() + "' not listed as destination plugin for type with Guid '" + typeGuid.ToString() + "'.");
+								string stVersion = s_dictMappedDestinationPlugins [gPlugin][0];
+								TypeInformation tiNew = s_componentMgrWrapped.PlugInCacheGetTypeInformation (typeGuid, new ExactVersionConstraint(new Version (stVersion)));
+								s_listSystemTypes.Add (tiNew);
+							} else {
+								s_listSystemTypes.Add (ti);
+							}
 						}
+						s_bIsLoadedList = true;
+					} else {
+						// Must somehow do something in this else-block,
+						//     otherwhise the empty-block-rule of the c.A.T. kick in
+						DoNothingButRespectCodingRules ();
 					}
-					s_bIsLoadedList = true;
-				} else {
-					// Must somehow do something in this else-block,
-					//     otherwhise the empty-block-rule of the c.A.T. kick in
-					DoNothingButRespectCodingRules ();
+					retList = s_listSystemTypes;
 				}
-				retList = s_listSystemTypes;
 			}
 
 			result = retList;
@@ -382,11 +383,13 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 
 							// A cached instance is reused even if it is null, because a failed
 							// TryCreate result is cached too.
-							if (s_dictLoadedSystemInstances.ContainsKey (g)) {
-								retVal = (T)s_dictLoadedSystemInstances [g];
-							} else {
-								retVal = s_componentMgrWrapped.InstanceFactoryTryCreateInstance<T> ( g, new ExactVersionConstraint ( new Version (stVersion) ) );
-								s_dictLoadedSystemInstances.Add (g, retVal);
+							lock (s_oLock) {
+								if (s_dictLoadedSystemInstances.ContainsKey (g)) {
+									retVal = (T)s_dictLoadedSystemInstances [g];
+								} else {
+									retVal = s_componentMgrWrapped.InstanceFactoryTryCreateInstance<T> ( g, new ExactVersionConstraint ( new Version (stVersion) ) );
+									s_dictLoadedSystemInstances.Add (g, retVal);
+								}
 							}
 						} else {
 							// Must somehow do something in this else-block,
@@ -566,29 +569,30 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 			Guid? retGuid = null;
 
 			// Results are cached by assembly full name, so the version is part of the key.
-			if (s_dictAssemblyPluginGuids.ContainsKey (assSource.FullName)) {
-				retGuid = s_dictAssemblyPluginGuids [assSource.FullName];
-			} else {
-				object[] objs = assSource.GetCustomAttributes(typeof(PlugInGuidAttribute), false);
-				// Every calling assembly must carry a PlugInGuidAttribute; otherwise indexing
-				// element 0 below throws.
-				Trace.Assert (objs != null && objs.Length > 0);
-				Guid gTmp = ((PlugInGuidAttribute)objs [0]).Guid;
-				if (s_dictMappedSourcePlugins != null && s_dictMappedSourcePlugins.ContainsKey (gTmp)) {
-					if (s_dictMappedSourcePlugins [gTmp] [0].Equals (assSource.GetName ().Version.ToString ())) {
-						retGuid = gTmp;
+			lock (s_oLock) {
+				if (s_dictAssemblyPluginGuids.ContainsKey (assSource.FullName)) {
+					retGuid = s_dictAssemblyPluginGuids [assSource.FullName];
+				} else {
+					object[] objs = assSource.GetCustomAttributes(typeof(PlugInGuidAttribute), false);
+					// Every calling assembly must carry a PlugInGuidAttribute; otherwise indexing
+					// element 0 below throws.
+					Trace.Assert (objs != null && objs.Length > 0);
+					Guid gTmp = ((PlugInGuidAttribute)objs [0]).Guid;
+					if (s_dictMappedSourcePlugins != null && s_dictMappedSourcePlugins.ContainsKey (gTmp)) {
+						if (s_dictMappedSourcePlugins [gTmp] [0].Equals (assSource.GetName ().Version.ToString ())) {
+							retGuid = gTmp;
+						} else {
+							// Must somehow do something in this else-block,
+							//     otherwhise the empty-block-rule of the c.A.T. kick in
+							DoNothingButRespectCodingRules ();
+						}
 					} else {
 						// Must somehow do something in this else-block,
 						//     otherwhise the empty-block-rule of the c.A.T. kick in
 						DoNothingButRespectCodingRules ();
 					}
-				} else {
-					// Must somehow do something in this else-block,
-					//     otherwhise the empty-block-rule of the c.A.T. kick in
-					DoNothingButRespectCodingRules ();
+					s_dictAssemblyPluginGuids.Add (assSource.FullName, retGuid);
 				}
-				// Not locked; concurrent first calls for the same assembly can throw on this Add.
-				s_dictAssemblyPluginGuids.Add (assSource.FullName, retGuid);
 			}
 
 			// An assembly that is not relevant yields Guid.Empty and false.

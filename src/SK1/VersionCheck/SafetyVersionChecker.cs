@@ -30,12 +30,12 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
         #region private members
 
-        private object _oLock = new object();
+        private static readonly object s_oLock = new object();
 
         [SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
         internal SafetyVersionChecker()
         {
-            lock (_oLock)
+            lock (s_oLock)
             {
                 if (null == s_myInstance)
                 {
@@ -64,7 +64,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
         private SafetyVersionChecker(bool bDoNotRunChecks)
         {
-            lock (_oLock)
+            lock (s_oLock)
             {
                 if (null == s_myInstance)
                 {
@@ -299,6 +299,8 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                     Trace.Assert(null != reader, "SafetyVersionID: Couldn't open XSD-Resource");
 
                     xmlconfig.Schemas.Add(null, reader);
+                    reader.Close();
+                    myStream.Close();
 
                     s_stXmlValidationMessages = string.Empty;
 
@@ -442,6 +444,8 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                     Trace.Assert(null != reader, "SafetyVersionID: Couldn't open XSD-Resource");
 
                     xmlconfig.Schemas.Add(null, reader);
+                    reader.Close();
+                    myStream.Close();
 
                     s_stXmlValidationMessages = string.Empty;
 
@@ -1039,16 +1043,19 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
         {
             get
             {
-                if (null == s_myInstance)
+                lock (s_oLock)
                 {
-                    s_myInstance = new SafetyVersionChecker();
-                }
-                else
-                {
-                    DoNothingButRespectCodingRules();
-                }
+                    if (null == s_myInstance)
+                    {
+                        s_myInstance = new SafetyVersionChecker();
+                    }
+                    else
+                    {
+                        DoNothingButRespectCodingRules();
+                    }
 
-                return s_myInstance;
+                    return s_myInstance;
+                }
             }
         }
 
