@@ -1103,12 +1103,12 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
         internal string GetFullVersionString(string stOverwriteSafetyProductName, string stOverwriteBaseProductTitle)
         {
-            if (null != stOverwriteSafetyProductName && (stOverwriteSafetyProductName.Length > 1024 || stOverwriteSafetyProductName.Length < 1))
+            if (null != stOverwriteSafetyProductName && (stOverwriteSafetyProductName.Length > MAX_LENGTH_TITLE || stOverwriteSafetyProductName.Length < 1))
             {
                 throw new ArgumentOutOfRangeException("stOverwriteSafetyProductName.Length = " + stOverwriteSafetyProductName.Length);
             }
 
-            if (null != stOverwriteBaseProductTitle && (stOverwriteBaseProductTitle.Length > 1024 || stOverwriteBaseProductTitle.Length < 1))
+            if (null != stOverwriteBaseProductTitle && (stOverwriteBaseProductTitle.Length > MAX_LENGTH_TITLE || stOverwriteBaseProductTitle.Length < 1))
             {
                 throw new ArgumentOutOfRangeException("stOverwriteBaseProductTitle.Length = " + stOverwriteBaseProductTitle.Length);
             }
@@ -1164,7 +1164,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
         internal string GetPartialVersionString(string stOverwriteSafetyProductName)
         {
-            if (null != stOverwriteSafetyProductName && (stOverwriteSafetyProductName.Length > 1024 || stOverwriteSafetyProductName.Length < 1))
+            if (null != stOverwriteSafetyProductName && (stOverwriteSafetyProductName.Length > MAX_LENGTH_TITLE || stOverwriteSafetyProductName.Length < 1))
             {
                 throw new ArgumentOutOfRangeException("stOverwriteSafetyProductName.Length = " + stOverwriteSafetyProductName.Length);
             }
@@ -1216,19 +1216,19 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
         private static string s_stXmlValidationMessages = string.Empty;
 
         private static bool s_bIsElreviaConfigurationValid = false;
-        private static string s_stElreviaConfigurationVerificationMessages = "unchecked access to SafetyVersionChecker";
+        private static string s_stElreviaConfigurationVerificationMessages = UNCHECKED_ACCESS_TO_SAFETYVERSIONCHECKER;
 
         private static bool s_bIsSafetyConfigurationValid = false;
-        private static string s_stSafetyConfigurationVerificationMessages = "unchecked access to SafetyVersionChecker";
+        private static string s_stSafetyConfigurationVerificationMessages = UNCHECKED_ACCESS_TO_SAFETYVERSIONCHECKER;
 
         private static bool s_bAreCommandCustomizationsCorrect = false;
-        private static string s_stCommandCustomizationsVerificationMessages = "unchecked access to SafetyVersionChecker";
+        private static string s_stCommandCustomizationsVerificationMessages = UNCHECKED_ACCESS_TO_SAFETYVERSIONCHECKER;
 
         private static bool s_bAreSpecificAssembliesLoadedCorrectly = false;
-        private static string s_stSpecificAssembliesLoadedVerificationMessages = "unchecked access to SafetyVersionChecker";
+        private static string s_stSpecificAssembliesLoadedVerificationMessages = UNCHECKED_ACCESS_TO_SAFETYVERSIONCHECKER;
 
         private static bool s_bIsManifestsConnectionValid = false;
-        private static string s_stManifestsConnectionMessages = "unchecked access to SafetyVersionChecker";
+        private static string s_stManifestsConnectionMessages = UNCHECKED_ACCESS_TO_SAFETYVERSIONCHECKER;
 
         private static bool s_bLateChecksDone = false;
 
