@@ -444,14 +444,14 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 								retVal = Activator.CreateInstance<T> ();
 							}
 							if (retVal != null) {
-								Trace.Assert ( ((Object)retVal).GetType().GetCustomAttributes(typeof(TypeGuidAttribute), false).Length > 0,
-								               "Search for TypeGuidAttribute of Type '" + ((Object)retVal).GetType().ToString() + "' failed.",
+								Trace.Assert ( retVal.GetType().GetCustomAttributes(typeof(TypeGuidAttribute), false).Length > 0,
+								               "Search for TypeGuidAttribute of Type '" + retVal.GetType().ToString() + "' failed.",
 											   "Types delivered by InstanceFactoryTryCreateInstance<T> must have an TypeGuidAttribute.");
 								// Caching by the created type's own guid lets later requests for
 								// the same type, under another T, share one instance.
-								Guid gNewTypeGuid = ((TypeGuidAttribute)((Object)retVal).GetType().GetCustomAttributes ( typeof(TypeGuidAttribute), false )[0] ).Guid;
+								Guid gNewTypeGuid = ((TypeGuidAttribute)retVal.GetType().GetCustomAttributes ( typeof(TypeGuidAttribute), false )[0] ).Guid;
 								Trace.Assert ( gNewTypeGuid != Guid.Empty,
-								               "Search for TypeGuidAttribute of Type '" + ((Object)retVal).GetType().ToString() + "' failed.",
+								               "Search for TypeGuidAttribute of Type '" + retVal.GetType().ToString() + "' failed.",
 											   "Types without a TypeGuid should not be possible.");
 
 								// if a new instance of this type was created => cache it => if this type is

@@ -159,7 +159,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                 {
                     Version resolvedVersion = versConstr.FindVersionFast(s_componentMgr.PlugInCache.GetPlugInVersionsFast(new Guid(stGuid)));
 
-                    Trace.Assert((Version)null != resolvedVersion, "SafetyVersionID: Plugin with Guid '" + stGuid + "' and Version '" + stVersion + "' not found.");
+                    Trace.Assert(null != resolvedVersion, "SafetyVersionID: Plugin with Guid '" + stGuid + "' and Version '" + stVersion + "' not found.");
 
                     if (!(stVersion.Equals(resolvedVersion.ToString())))
                     {
