@@ -242,10 +242,10 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 					if (!s_bIsLoadedList) {
 						// The full list is read once; every mapped entry is swapped for the
 						// destination plugin's pinned version and all others are kept as they are.
-						TypeInformation[] tab = s_componentMgrWrapped.GetSystemTypes ();
+						TypeInformation[] systemTypes = s_componentMgrWrapped.GetSystemTypes ();
 						s_listSystemTypes = new List<TypeInformation> ();
 					
-						foreach (TypeInformation ti in tab) {
+						foreach (TypeInformation ti in systemTypes) {
 							Guid typeGuid = ti.TypeGuid;
 							if (s_dictMappedTypeGuids.ContainsKey (typeGuid)) {
 								Guid gPlugin = s_dictMappedTypeGuids [typeGuid];

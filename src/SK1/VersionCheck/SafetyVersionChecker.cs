@@ -346,21 +346,21 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
                     string stGeneralSection = s_stLoadedBaseProductTitle + "." + Environment.NewLine;
 
-                    XmlNode ReleasedForSafetyVersions = xmlconfig.SelectSingleNode("//Configuration/ELREVIA/General/ApprovedForSafetyVersions");
+                    XmlNode releasedForSafetyVersions = xmlconfig.SelectSingleNode("//Configuration/ELREVIA/General/ApprovedForSafetyVersions");
 
-                    if (ReleasedForSafetyVersions != null && ReleasedForSafetyVersions.HasChildNodes)
+                    if (releasedForSafetyVersions != null && releasedForSafetyVersions.HasChildNodes)
                     {
-                        foreach (XmlNode stReleased in ReleasedForSafetyVersions.ChildNodes)
+                        foreach (XmlNode releasedNode in releasedForSafetyVersions.ChildNodes)
                         {
-                            stGeneralSection += stReleased.InnerText.Trim() + "." + Environment.NewLine;
+                            stGeneralSection += releasedNode.InnerText.Trim() + "." + Environment.NewLine;
 
-                            if (s_listReleasedForSafetyVersions.Contains(stReleased.InnerText.Trim()))
+                            if (s_listReleasedForSafetyVersions.Contains(releasedNode.InnerText.Trim()))
                             {
-                                s_stElreviaConfigurationVerificationMessages += "- Double definition of SafetyVersion '" + stReleased.InnerText.Trim() + "' in ELREVIA-manifest." + Environment.NewLine;
+                                s_stElreviaConfigurationVerificationMessages += "- Double definition of SafetyVersion '" + releasedNode.InnerText.Trim() + "' in ELREVIA-manifest." + Environment.NewLine;
                             }
                             else
                             {
-                                s_listReleasedForSafetyVersions.Add(stReleased.InnerText.Trim());
+                                s_listReleasedForSafetyVersions.Add(releasedNode.InnerText.Trim());
                             }
                         }
                     }
@@ -494,17 +494,17 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
                     string stGeneralSection = s_stLoadedSafetyProductName + "|V" + s_stLoadedSafetyProductVersion + "." + Environment.NewLine;
 
-                    foreach (XmlNode stReleased in xmlconfig.SelectSingleNode("//Configuration/SafetySIL3/General/ApprovedForProducts").ChildNodes)
+                    foreach (XmlNode releasedNode in xmlconfig.SelectSingleNode("//Configuration/SafetySIL3/General/ApprovedForProducts").ChildNodes)
                     {
-                        stGeneralSection += stReleased.InnerText.Trim() + "." + Environment.NewLine;
+                        stGeneralSection += releasedNode.InnerText.Trim() + "." + Environment.NewLine;
 
-                        if (s_listReleasedForProducts.Contains(stReleased.InnerText.Trim()))
+                        if (s_listReleasedForProducts.Contains(releasedNode.InnerText.Trim()))
                         {
-                            s_stSafetyConfigurationVerificationMessages += "- Double definition of ProductTitle '" + stReleased.InnerText.Trim() + "' in Safety-manifest." + Environment.NewLine;
+                            s_stSafetyConfigurationVerificationMessages += "- Double definition of ProductTitle '" + releasedNode.InnerText.Trim() + "' in Safety-manifest." + Environment.NewLine;
                         }
                         else
                         {
-                            s_listReleasedForProducts.Add(stReleased.InnerText.Trim());
+                            s_listReleasedForProducts.Add(releasedNode.InnerText.Trim());
                         }
                     }
 
@@ -520,10 +520,10 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
                     IEnumerable<Guid> knownPlugins = s_componentMgr.PlugInCache.GetPlugInsFast();
 
-                    foreach (Guid plugInsFast in knownPlugins)
+                    foreach (Guid plugInGuid in knownPlugins)
                     {
-                        IEnumerable<Version> versions = s_componentMgr.PlugInCache.GetPlugInVersionsFast(plugInsFast);
-                        VersionConstraint versConstr = s_activeProfile.GetVersionConstraint(plugInsFast);
+                        IEnumerable<Version> versions = s_componentMgr.PlugInCache.GetPlugInVersionsFast(plugInGuid);
+                        VersionConstraint versConstr = s_activeProfile.GetVersionConstraint(plugInGuid);
 
                         if (versions == null || null == versConstr)
                         {
@@ -535,14 +535,14 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                         }
 
                         Version resolvedVersion = versConstr.FindVersionFast(versions);
-                        PlugInName plugInName = new PlugInName(plugInsFast, resolvedVersion);
+                        PlugInName plugInName = new PlugInName(plugInGuid, resolvedVersion);
                         PlugInInformation plugInInfo = s_componentMgr.PlugInCache.GetPlugInInformation(plugInName);
 
                         bool bIsSafetyComponent = false;
 
-                        foreach (string flags in plugInInfo.PlugInKeyFlagsFast)
+                        foreach (string stFlag in plugInInfo.PlugInKeyFlagsFast)
                         {
-                            if (flags.Equals(SAFETY_FLAG))
+                            if (stFlag.Equals(SAFETY_FLAG))
                             {
                                 bIsSafetyComponent = true;
                                 break;
@@ -555,9 +555,9 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
                         if (bIsSafetyComponent)
                         {
-                            if (!dictExpectedSafetyPlugins.ContainsKey(plugInsFast))
+                            if (!dictExpectedSafetyPlugins.ContainsKey(plugInGuid))
                             {
-                                s_stSafetyConfigurationVerificationMessages += "- Plugin '" + plugInInfo.Title + "' with Guid '" + plugInsFast.ToString() + "' is tagged with Safety-Flag '" + SAFETY_FLAG + "' but is not listed in Safety-Manifest." + Environment.NewLine;
+                                s_stSafetyConfigurationVerificationMessages += "- Plugin '" + plugInInfo.Title + "' with Guid '" + plugInGuid.ToString() + "' is tagged with Safety-Flag '" + SAFETY_FLAG + "' but is not listed in Safety-Manifest." + Environment.NewLine;
                             }
                             else
                             {
@@ -1005,10 +1005,10 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
             foreach (XmlNode node in xmlNodes)
             {
-                Guid stGuid = new Guid(node.Attributes.GetNamedItem("guid").InnerText.Trim());
-                Version stVersion = new Version(node.SelectSingleNode("Version").InnerText.Trim());
+                Guid requirementGuid = new Guid(node.Attributes.GetNamedItem("guid").InnerText.Trim());
+                Version requirementVersion = new Version(node.SelectSingleNode("Version").InnerText.Trim());
 
-                if (guid == stGuid && version == stVersion)
+                if (guid == requirementGuid && version == requirementVersion)
                 {
                     bIsMatchingRequirementFound = true;
                     break;
