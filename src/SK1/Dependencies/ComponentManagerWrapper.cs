@@ -21,8 +21,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 		{
 			// Returns the unhooked system type list, so the hook that calls this does not re-enter
 			// itself.
-			TypeInformation[] retVal = s_componentMgr.GetSystemTypes ();
-			return retVal;
+			return s_componentMgr.GetSystemTypes ();
 		}
 
 		[SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
@@ -30,15 +29,13 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 		{
 			// The version constraint is passed through unchanged; the relocator always hands in an
 			// exact version.
-			Type retVal = s_componentMgr.InstanceFactory.GetPlugInType (typeGuid, versionConstraint, bExecutable);
-			return retVal;
+			return s_componentMgr.InstanceFactory.GetPlugInType (typeGuid, versionConstraint, bExecutable);
 		}
 
 		[SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
 		public T InstanceFactoryCreateInstance<T>(Guid typeGuid, VersionConstraint versionConstraint)
 		{
-			T retVal = s_componentMgr.InstanceFactory.CreateInstance<T> (typeGuid, versionConstraint);
-			return retVal;
+			return s_componentMgr.InstanceFactory.CreateInstance<T> (typeGuid, versionConstraint);
 		}
 
 		[SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
@@ -46,8 +43,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 		{
 			// Unlike the CreateInstance forwarder above, this one is limited to reference types by
 			// its class constraint.
-			T retVal = s_componentMgr.InstanceFactory.TryCreateInstance<T> (typeGuid,versionConstraint);
-			return retVal;
+			return s_componentMgr.InstanceFactory.TryCreateInstance<T> (typeGuid,versionConstraint);
 		}
 
 		[SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
@@ -55,15 +51,13 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 		{
 			// Used both to rebuild the system type list and to match interface implementers to the
 			// calling assembly.
-			TypeInformation retVal = s_componentMgr.PlugInCache.GetTypeInformation (typeGuid, versionConstraint);
-			return retVal;
+			return s_componentMgr.PlugInCache.GetTypeInformation (typeGuid, versionConstraint);
 		}
 
 		[SuppressMessage("Automation Platform", "AP0022:ObsoleteComponentManagerParts", Justification = "The only plugin with the permission to have these direct-access-methods")]
 		public IEnumerable<Guid> PlugInCacheGetTypesFast (string stItfType, VersionConstraint versionConstraint)
 		{
-			IEnumerable<Guid> retVal = s_componentMgr.PlugInCache.GetTypesFast (stItfType, versionConstraint);
-			return retVal;
+			return s_componentMgr.PlugInCache.GetTypesFast (stItfType, versionConstraint);
 		}
 
 		// Singleton of ComponentManager.

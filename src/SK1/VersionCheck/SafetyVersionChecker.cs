@@ -92,8 +92,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
             SafetyCrcCalculator crcCalc = new SafetyCrcCalculator();
             byte[] bArray = Encoding.ASCII.GetBytes(stFullString);
-            uint uiChecksum = crcCalc.CalculateEther32Crc(UI_SAFETYMANIFESTCRC32_STARTVALUE, bArray);
-            return uiChecksum;
+            return crcCalc.CalculateEther32Crc(UI_SAFETYMANIFESTCRC32_STARTVALUE, bArray);
         }
 
         private void CheckManifestSectionPluginRequirements(XmlNodeList xmlNodes,
@@ -1158,8 +1157,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                 DoNothingButRespectCodingRules();
             }
 
-            string stFullVersion = stProdNameToUse + " V" + s_stLoadedSafetyProductVersion + " (" + stBasProdTitleToUse + ")";
-            return stFullVersion;
+            return stProdNameToUse + " V" + s_stLoadedSafetyProductVersion + " (" + stBasProdTitleToUse + ")";
         }
 
         internal string GetPartialVersionString(string stOverwriteSafetyProductName)
@@ -1203,8 +1201,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
                 DoNothingButRespectCodingRules();
             }
 
-            string stFullVersion = stProdNameToUse + " V" + s_stLoadedSafetyProductVersion;
-            return stFullVersion;
+            return stProdNameToUse + " V" + s_stLoadedSafetyProductVersion;
         }
 
         #endregion

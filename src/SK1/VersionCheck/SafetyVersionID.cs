@@ -41,14 +41,12 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.VersionCheck
 
 		internal static string GetFullVersionString(string stOverwriteSafetyProductName, string stOverwriteBaseProductTitle)
 		{
-			string stRetVal = SafetyVersionChecker.Instance.GetFullVersionString ( stOverwriteSafetyProductName, stOverwriteBaseProductTitle );
-			return stRetVal;
+			return SafetyVersionChecker.Instance.GetFullVersionString ( stOverwriteSafetyProductName, stOverwriteBaseProductTitle );
 		}
 
 		internal static string GetPartialVersionString(string stOverwriteSafetyProductName)
 		{
-			string stRetVal = SafetyVersionChecker.Instance.GetPartialVersionString ( stOverwriteSafetyProductName );
-			return stRetVal;
+			return SafetyVersionChecker.Instance.GetPartialVersionString ( stOverwriteSafetyProductName );
 		}
 
 		#region ISystemInstanceRequiresInitialization Members
