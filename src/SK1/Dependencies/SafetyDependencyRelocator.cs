@@ -23,7 +23,7 @@ namespace PELTELOR.ElreVia.SafetyVersion.SK1.Dependencies
 		// this direct-access-methods. If a hook-plugin will us it, it will break the sandbox.
 		private static readonly IComponentManagerWrapper s_componentMgrWrapped = new ComponentManagerWrapper ();
 
- 		// mapping assigning TypeGuid to an array of possible target versions
+		// mapping assigning the source plugin guid to its version, assembly name and title
 		private static Dictionary<Guid, string[]> s_dictMappedSourcePlugins = new Dictionary<Guid, string[]>();
 		/// <summary>
 		/// Destination plugin guid to its version strings; only element 0 is ever read, so each
